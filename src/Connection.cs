@@ -8,6 +8,8 @@ namespace XamarinDistributedDB
 {
     public static class Connection
     {
+        public static string ServerUrl = "http://dbnode.example/PHPfolder/";
+
         private static readonly HttpClient client = new HttpClient();
 
         public static string HTTPGet(string url)

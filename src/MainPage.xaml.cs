@@ -52,7 +52,7 @@ namespace XamarinDistributedDB
                     {
                         { "query", read }
                     };
-                    string result = Connection.HTTPPost("http://dbnode.example/PHPfolder/XamDbRead.php", values);
+                    string result = Connection.HTTPPost(Connection.ServerUrl + "XamDbRead.php", values);
                     if (result.Length > 149)
                         result = result.Substring(0, 150);
                     InputsLabelWrite(result);
@@ -76,7 +76,7 @@ namespace XamarinDistributedDB
                     {
                         { "query", read }
                     };
-                    string result = Connection.HTTPPost("http://dbnode.example/PHPfolder/XamDbRead.php", values);
+                    string result = Connection.HTTPPost(Connection.ServerUrl + "XamDbRead.php", values);
                     if (result.Length > 149)
                         result = result.Substring(0, 150);
                     InputsLabelWrite(result);
@@ -107,7 +107,7 @@ namespace XamarinDistributedDB
                 {
                     { "query", read }
                 };
-                string result = Connection.HTTPPost("http://dbnode.example/PHPfolder/XamDbRead.php", values);
+                string result = Connection.HTTPPost(Connection.ServerUrl + "XamDbRead.php", values);
                 sw.Stop();
                 if (result.Length > 149)
                     result = result.Substring(0, 150);
@@ -133,7 +133,7 @@ namespace XamarinDistributedDB
                     { "deviceID", deviceID.ToString() }
                 };
 
-                    string grrsJSON = Connection.HTTPPost("http://dbnode.example/PHPfolder/XamDbDeviceConnection.php", values);
+                    string grrsJSON = Connection.HTTPPost(Connection.ServerUrl + "XamDbDeviceConnection.php", values);
 
                     List<String> tmp = JsonConvert.DeserializeObject<List<string>>(grrsJSON);
                     Enum.TryParse<GetRequestEnums>(tmp[0], out myStatus);
@@ -158,7 +158,7 @@ namespace XamarinDistributedDB
                         Task.Delay(500).Wait();
 
                         String res = String.Join("\n", result);
-                        String postResult = Connection.LongResultsPost("http://dbnode.example/PHPfolder/XamDbQueryResult.php", deviceID.ToString(), tmp[2], res);
+                        String postResult = Connection.LongResultsPost(Connection.ServerUrl + "XamDbQueryResult.php", deviceID.ToString(), tmp[2], res);
                     }
                     else
                     {
@@ -174,7 +174,7 @@ namespace XamarinDistributedDB
             while (writeSeqNum != writeSeqNumTmp)
             {
                 writeSeqNum += 1;
-                string result = Connection.HTTPGet("http://dbnode.example/PHPfolder/XamDbFiles/" + writeSeqNum.ToString() + ".write");
+                string result = Connection.HTTPGet(Connection.ServerUrl + "XamDbFiles/" + writeSeqNum.ToString() + ".write");
                 InputsLabelWrite("WRITE: seqNum: " + writeSeqNum + " : " + result);
                 Database.AddData(result);
                 File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "writeSeqNum.txt"), writeSeqNum.ToString());
@@ -189,12 +189,12 @@ namespace XamarinDistributedDB
             if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dbVersion.txt")))
                 version = int.Parse(File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dbVersion.txt")));
 
-            int freshestVersion = int.Parse(Connection.HTTPGet("http://dbnode.example/PHPfolder/XamDbGetDbVer.php"));
+            int freshestVersion = int.Parse(Connection.HTTPGet(Connection.ServerUrl + "XamDbGetDbVer.php"));
 
             if (freshestVersion != version)
             {
                 InputsLabelWrite("New Database download - database version: " + freshestVersion);
-                byte[] dbFileBinary = Connection.HTTPGetBytes("http://dbnode.example/PHPfolder/XamDbFiles/database.db");
+                byte[] dbFileBinary = Connection.HTTPGetBytes(Connection.ServerUrl + "XamDbFiles/database.db");
                 File.WriteAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "database.db"), dbFileBinary);
                 File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dbVersion.txt"), freshestVersion.ToString());
                 File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "writeSeqNum.txt"), 1.ToString());
