@@ -44,7 +44,7 @@ namespace XamarinDistributedDB
                     var content = new StringContent(data, Encoding.UTF8, "application/x-www-form-urlencoded");
                     var response = client.PostAsync(url, content).Result;
 
-                    return response.Content.ToString();
+                    return response.Content.ReadAsStringAsync().Result;
                 }
                 catch(Exception e)
                 {
