@@ -17,7 +17,7 @@ namespace XamarinDistributedDB
         public MainPage()
         {
             InitializeComponent();
-            deviceID = DateTime.Now.Ticks % 2147483647;
+            deviceID = DateTime.Now.Ticks % int.MaxValue;
             RegisterNode();
 
             b1.Clicked += B1_Clicked;
